@@ -7,7 +7,6 @@ using EPiServer.ServiceLocation;
 using EPiServer.Web;
 using EPiServer.Web.Routing;
 using CymeVan.Models;
-using CymeVan.Models.TeltaVioSettings;
 
 namespace CymeVan.Core
 {
