@@ -22,7 +22,7 @@ namespace CymeVan.Core.Picker
             var cropTemplate = templates.Where(c => c.StartsWith("crop", System.StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (cropTemplate != null)
             {
-                var cropTemplateValues = cropTemplate.TrimEnd(']').Split(new char[] { ',', ':' });
+                var cropTemplateValues = cropTemplate.Split(']')[0].Split(new char[] { ',', ':' });
                 if (cropTemplateValues.Length > 1)
                     float.TryParse(cropTemplateValues[1], out X);
                 if (cropTemplateValues.Length > 2)
