@@ -45,11 +45,12 @@ namespace CymeVan.TeltaVioApi {
         }
 
         /// <summary>
-        /// The download URL of a media, converted by a template (an empty template downloads the original)
+        /// The download URL of a media, converted by a template (an empty template downloads the original).
+        /// The template stands as it is in the query, so that FormatTemplate reads it back from the URL.
         /// </summary>
         public static string GetMediaUrl(int mediaId, string template) {
             string url = TeltaVioSettings.CurrentTeltaVioSettings.ServiceUrl.TrimEnd('/') + "/v1/media/" + mediaId + "/download";
-            return string.IsNullOrEmpty(template) ? url : url + "?template=" + Uri.EscapeDataString(template).Replace("%40", "@");
+            return string.IsNullOrEmpty(template) ? url : url + "?template=" + template.Replace("#", "%23");
         }
 
         private class BearerAuthenticator : OAuth2Authenticator {
