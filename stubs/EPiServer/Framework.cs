@@ -44,7 +44,7 @@ namespace EPiServer.Framework.Initialization
 
         public void Initialize()
         {
-            var types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetExportedTypes())
+            var types = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !a.GlobalAssemblyCache).SelectMany(a => a.GetExportedTypes())
                 .Where(t => t.IsDefined(typeof(InitializableModuleAttribute), false) && typeof(IInitializableModule).IsAssignableFrom(t));
             foreach (var type in types)
             {

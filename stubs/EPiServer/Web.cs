@@ -104,8 +104,7 @@ namespace EPiServer.Web
 namespace EPiServer.Web.Routing
 {
     /// <summary>
-    /// URLs from the content tree: the names below the root joined by "/" (pages and folders end in "/"),
-    /// the start page of the current site at "/".
+    /// URLs from the content tree: the names below the root joined by "/" (pages and folders end in "/").
     /// </summary>
     public class UrlResolver
     {
@@ -118,12 +117,8 @@ namespace EPiServer.Web.Routing
         {
             var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
             var content = repository.Get<IContent>(contentLink);
-            var url = "/";
-            if (content.ContentLink != SiteDefinition.Current.StartPage)
-            {
-                var names = repository.GetAncestors(contentLink).Reverse().Skip(1).Select(c => c.Name).Concat(new[] { content.Name });
-                url += string.Join("/", names.Select(HttpUtility.UrlPathEncode)) + (content is MediaData ? "" : "/");
-            }
+            var names = repository.GetAncestors(contentLink).Reverse().Skip(1).Select(c => c.Name).Concat(new[] { content.Name });
+            var url = "/" + string.Join("/", names.Select(HttpUtility.UrlPathEncode)) + (content is MediaData ? "" : "/");
             if (virtualPathArguments != null && virtualPathArguments.ContextMode == ContextMode.Edit)
                 url += "?epieditmode=true";
             return url;
@@ -134,11 +129,12 @@ namespace EPiServer.Web.Routing
         {
             var path = HttpUtility.UrlDecode(url.Path).Trim('/');
             var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
-            IContent content = repository.Get<IContent>(SiteDefinition.Current.StartPage);
+            var start = SiteDefinition.Current.StartPage;
+            if (ContentReference.IsNullOrEmpty(start))
+                return null;
+            var content = repository.GetAncestors(start).LastOrDefault() ?? repository.Get<IContent>(start);
             if (path.Length > 0)
             {
-                var root = repository.GetAncestors(content.ContentLink).LastOrDefault() ?? content;
-                content = root;
                 foreach (var name in path.Split('/'))
                 {
                     content = repository.GetChildren<IContent>(content.ContentLink).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
