@@ -79,7 +79,8 @@ namespace EPiServer
             if (blob != null)
             {
                 Response.ContentType = MimeMapping.GetMimeMapping(thumbnail ? "thumbnail.jpg" : media.Name);
-                Response.WriteFile(blob.FilePath);
+                using (var stream = blob.OpenRead())
+                    stream.CopyTo(Response.OutputStream);
                 CompleteRequest();
             }
             else if (content is PageData)
