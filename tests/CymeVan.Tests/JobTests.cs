@@ -26,13 +26,14 @@ namespace CymeVan.Tests
         [Fact]
         public void StartRegistersThePickerPropertiesAndTheDisplayTemplateLocation()
         {
-            var formats = MediaPickerSetting.Get("ArticlePage", "MainMedia").MediaFormat.MediaTemplates;
+            var formats = MediaPickerSetting.Get("StartPage", "MainMedia").MediaFormat.MediaTemplates;
             var partialFormats = ViewEngines.Engines.OfType<BuildManagerViewEngine>().SelectMany(e => e.PartialViewLocationFormats);
 
             Assert.Equal(new[] { "Small", "Medium", "Large" }, formats.Select(f => f.DisplayName));
-            Assert.NotNull(MediaPickerSetting.Get("ArticlePage", "ExtraMedia"));
+            Assert.NotNull(MediaPickerSetting.Get("StartPage", "ExtraMedia"));
             Assert.Contains("~/EPiServer/cymevan/Views/Shared/{0}.cshtml", partialFormats);
             Assert.IsType<InvalidOperationException>(TestSite.ModuleStartError);
+            Assert.True(new TeltaVioVPP().FileExists("/util/Editor/tinymce/plugins/cymevan/editor_plugin.js"));
         }
 
         [Fact]
@@ -40,7 +41,7 @@ namespace CymeVan.Tests
         {
             TestSite.Configure(s => { });
             UpdateManager.MediaUpdateQueue.Clear();
-            var media = StoreTests.Pick(101, "@w100.jpg", "@w200.jpg", "@w400.jpg");
+            var media = StoreTests.Pick(101, "@w100.jpg", "@w250.jpg", "@w400.jpg");
 
             Assert.Equal(3, media.UpdateRetryLeft);
             Assert.Equal(new[] { media.ContentLink.ID }, UpdateManager.MediaUpdateQueue.Select(m => m.ContentId));

@@ -155,11 +155,11 @@ namespace CymeVan.Tests
             var settings = PickerSettings("MainMedia", cropped.ContentLink.ID.ToString());
 
             Assert.Equal("widget1", settings["widgetId"]);
-            Assert.Equal(new[] { new[] { "@[crop:1,2,30,20]w100.jpg" }, new[] { "@[crop:1,2,30,20]w200.jpg" }, new[] { "@[crop:1,2,30,20]w400.jpg" } }, Formats(settings));
+            Assert.Equal(new[] { new[] { "@[crop:1,2,30,20]w100.jpg" }, new[] { "@[crop:1,2,30,20]w250.jpg" }, new[] { "@[crop:1,2,30,20]w400.jpg" } }, Formats(settings));
             Assert.Equal(cropped.ContentLink.ID, ((Dictionary<string, object>)settings["currentMedia"])["ContentId"]);
             Assert.Equal(32, ((string)settings["AccessToken"]).Length);
             Assert.Equal("127.0.0.1", ((Dictionary<string, object>)settings["pickerSettings"])["Host"]);
-            Assert.Equal(new[] { new[] { "@w100.jpg" }, new[] { "@w200.jpg" }, new[] { "@w400.jpg" } }, Formats(PickerSettings("MainMedia", null)));
+            Assert.Equal(new[] { new[] { "@w100.jpg" }, new[] { "@w250.jpg" }, new[] { "@w400.jpg" } }, Formats(PickerSettings("MainMedia", null)));
         }
 
         [Fact]
@@ -171,7 +171,7 @@ namespace CymeVan.Tests
                 s.RemoveCropping = true;
                 s.SetPropertySettings(new List<TeltaVioSettings.CustomPropertySetting>
                 {
-                    new TeltaVioSettings.CustomPropertySetting { ContentTypeName = "ArticlePage", PropertyName = "ExtraMedia", Active = true, Custom = true, BaseFormat = "@w1200", AlternativeFormat1 = "@w600" }
+                    new TeltaVioSettings.CustomPropertySetting { ContentTypeName = "StartPage", PropertyName = "ExtraMedia", Active = true, Custom = true, BaseFormat = "@w1200", AlternativeFormat1 = "@w600" }
                 });
             });
 

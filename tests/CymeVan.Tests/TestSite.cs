@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using CymeVan.DataAnnotation;
 using CymeVan.Initialization;
 using CymeVan.Models;
 using EPiServer;
@@ -17,16 +15,6 @@ using EPiServer.Web;
 
 namespace CymeVan.Tests
 {
-    public class ArticlePage : PageData
-    {
-        [UIHint(CymeVan.Web.UIHint.TeltaVioMedia)]
-        [MediaFormat("!Small:@w100;!Medium:@w200;!Large:@w400")]
-        public virtual ContentReference MainMedia { get; set; }
-
-        [UIHint(CymeVan.Web.UIHint.TeltaVioMedia)]
-        public virtual ContentReference ExtraMedia { get; set; }
-    }
-
     /// <summary>
     /// The site the tests run in: a content tree with a start page and assets folders, one site definition,
     /// the TeltaVio service replacement started in this process, and the add-on's module initialized.
@@ -49,7 +37,7 @@ namespace CymeVan.Tests
             ServiceUrl = string.Format("http://127.0.0.1:{0}/api/", port);
 
             var root = Save(new ContentFolder { Name = "Root" }, ContentReference.EmptyReference);
-            StartPage = Save(new ArticlePage { Name = "Start" }, root);
+            StartPage = Save(new Example.StartPage { Name = "Start" }, root);
             GlobalAssets = Save(new ContentFolder { Name = "globalassets" }, root);
             SiteAssets = Save(new ContentFolder { Name = "siteassets" }, root);
             AssetsFolder = Save(new ContentFolder { Name = "TeltaVio" }, GlobalAssets);
