@@ -216,7 +216,6 @@ namespace EPiServer.DataAnnotations
     public class ContentTypeAttribute : Attribute
     {
         public string GUID { get; set; }
-        public string DisplayName { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]

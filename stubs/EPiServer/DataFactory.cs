@@ -133,11 +133,6 @@ namespace EPiServer
         }
 
         public string Path { get { return _uri.AbsolutePath; } }
-
-        public override string ToString()
-        {
-            return _uri.PathAndQuery;
-        }
     }
 
     public static class CacheManager

@@ -182,7 +182,6 @@ namespace EPiServer.PlugIn
     [AttributeUsage(AttributeTargets.Class)]
     public class ScheduledPlugInAttribute : Attribute
     {
-        public string DisplayName { get; set; }
         public string LanguagePath { get; set; }
         public int SortIndex { get; set; }
     }

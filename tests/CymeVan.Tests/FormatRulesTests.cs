@@ -1,5 +1,6 @@
 using CymeVan.Core;
 using CymeVan.Core.Picker;
+using CymeVan.TeltaVioApi;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,6 +26,17 @@ namespace CymeVan.Tests
         }
 
         [Fact]
+        public void GetMediaFormatLooksTemplateNamesUpInTeltaVio()
+        {
+            TestSite.Configure(s => { });
+
+            var format = MediaManager.GetMediaFormat("web:Unknown template");
+
+            Assert.Equal(new[] { "5" }, format.MediaTemplates[0].AlternativeFormat);
+            Assert.Equal("Format 1 (id=5)", format.MediaTemplates[0].DisplayName);
+        }
+
+        [Fact]
         public void FormatTemplateTakesTheDownloadTemplateFromAnAtTemplateInTheUrl()
         {
             var cropped = new FormatTemplate("@w100.jpg", "http://host/api/v1/media/5/download?template=@[crop:1,2,30,40]w100.jpg&access_token=abc");
@@ -33,6 +45,8 @@ namespace CymeVan.Tests
             Assert.Equal("@w100.jpg", cropped.BaseTemplate);
             Assert.Equal("@[crop:1,2,30,40]w100.jpg", cropped.DownloadTemplate);
             Assert.Equal("12", named.DownloadTemplate);
+            TestSite.Configure(s => { });
+            Assert.Equal("@[crop:1,2,30,40]w100.jpg", new FormatTemplate("@w100.jpg", Api.GetMediaUrl(5, "@[crop:1,2,30,40]w100.jpg")).DownloadTemplate);
         }
 
         [Fact]
