@@ -10,7 +10,7 @@ using System.Web.Hosting;
 namespace CymeVan.Tests
 {
     /// <summary>
-    /// The example site laid out in a temporary folder and hosted by ASP.NET in this process (its own
+    /// The example site laid out in the test's bin folder and hosted by ASP.NET in this process (its own
     /// application domain), so that pages, stores and the add-on's start run as in the host.
     /// </summary>
     public class HostedSite : MarshalByRefObject
@@ -25,7 +25,9 @@ namespace CymeVan.Tests
                 {
                     var bin = AppDomain.CurrentDomain.BaseDirectory;
                     var repository = Path.GetFullPath(Path.Combine(bin, "../../../../.."));
-                    var root = Path.Combine(Path.GetTempPath(), "cymevan-site-" + Guid.NewGuid().ToString("N"));
+                    var root = Path.GetFullPath(Path.Combine(bin, "../../hosted-site"));
+                    if (Directory.Exists(root))
+                        Directory.Delete(root, true);
                     Copy(Path.Combine(repository, "example/web"), root);
                     Copy(bin, Path.Combine(root, "bin"));
                     Copy(Path.Combine(repository, "src/lang"), Path.Combine(root, "lang"));

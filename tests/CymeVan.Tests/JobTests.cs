@@ -58,6 +58,24 @@ namespace CymeVan.Tests
         }
 
         [Fact]
+        public void UninitializeUnhooksTheQueueingOfPublishedMedia()
+        {
+            TestSite.Configure(s => { });
+            UpdateManager.MediaUpdateQueue.Clear();
+            TestSite.Module.Uninitialize(new EPiServer.Framework.Initialization.InitializationEngine());
+            try
+            {
+                StoreTests.Pick(101, "@w100.jpg", "@w250.jpg");
+
+                Assert.Empty(UpdateManager.MediaUpdateQueue);
+            }
+            finally
+            {
+                TestSite.HookModule();
+            }
+        }
+
+        [Fact]
         public void AVideoGetsItsExternalSourceFromTheDefaultVideoTemplatesDeployedFile()
         {
             TestSite.Configure(s => { });

@@ -51,17 +51,23 @@ namespace CymeVan.Tests
             // Outside a hosted web application the module's VirtualPathProvider can't be registered
             // (InvalidOperationException) and Initialize stops there, before it hooks PublishedContent:
             // the test site hooks the module's handler itself.
-            var module = new TeltaVioInitializationModule();
             try
             {
-                module.Initialize(new InitializationEngine());
+                Module.Initialize(new InitializationEngine());
             }
             catch (InvalidOperationException e)
             {
                 ModuleStartError = e;
             }
+            HookModule();
+        }
+
+        public static readonly TeltaVioInitializationModule Module = new TeltaVioInitializationModule();
+
+        public static void HookModule()
+        {
             var handler = typeof(TeltaVioInitializationModule).GetMethod("Instance_AdjustContent", BindingFlags.Instance | BindingFlags.NonPublic);
-            DataFactory.Instance.PublishedContent += (EventHandler<ContentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<ContentEventArgs>), module, handler);
+            DataFactory.Instance.PublishedContent += (EventHandler<ContentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<ContentEventArgs>), Module, handler);
         }
 
         /// <summary>Saves new settings pointing at the service replacement, changed by the test.</summary>
