@@ -21,10 +21,7 @@ namespace EPiServer.Framework
     {
         public ModuleDependencyAttribute(params Type[] dependencies)
         {
-            Dependencies = dependencies;
         }
-
-        public Type[] Dependencies { get; private set; }
     }
 
     public interface IInitializableModule
@@ -99,7 +96,7 @@ namespace EPiServer.Framework.Blobs
                 : Path.Combine(Path.GetTempPath(), "CymeVanBlobs");
         }
 
-        public string RootPath { get; set; }
+        public string RootPath { get; private set; }
 
         public Blob CreateBlob(Uri container, string extension)
         {

@@ -83,13 +83,11 @@ namespace EPiServer.Shell.Navigation
         public MenuItem(string text, string path, string url)
         {
             Text = text;
-            Path = path;
             Url = url;
             IsAvailable = request => true;
         }
 
         public string Text { get; set; }
-        public string Path { get; set; }
         public string Url { get; set; }
         public int SortIndex { get; set; }
         public Func<RequestContext, bool> IsAvailable { get; set; }
