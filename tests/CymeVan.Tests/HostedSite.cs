@@ -84,7 +84,7 @@ namespace CymeVan.Tests
                 var options = Regex.Matches(select.Value, "<option ([^>]*)>").Cast<Match>().Select(o => o.Value).ToList();
                 fields[select.Groups[1].Value] = Attribute(options.FirstOrDefault(o => o.Contains("selected=")) ?? options.FirstOrDefault() ?? "", "value") ?? "";
             }
-            foreach (Match textArea in Regex.Matches(html, "<textarea name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+            foreach (Match textArea in Regex.Matches(html, "<textarea [^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
                 fields[textArea.Groups[1].Value] = HttpUtility.HtmlDecode(textArea.Groups[2].Value.TrimStart('\r', '\n'));
             var names = Regex.Matches(html, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             foreach (var change in changes)

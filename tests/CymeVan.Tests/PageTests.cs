@@ -114,6 +114,10 @@ namespace CymeVan.Tests
             Assert.Equal("http://demo-service.example/api/", Field(page, "tbServiceUrl"));
             Assert.Equal("3", Field(page, "tbDeploymentSiteId"));
             Assert.Equal("evaluation", Field(page, "tbEvaluationClick"));
+
+            Site.PostBack(AdminPage, page, new Dictionary<string, string>(), button: "btnSaveSettings");
+            var template = Regex.Match(Site.Request(AdminPage, null), "name=\"[^\"]*tbTinyTemplateImage\"[^>]*>\\s*(.*?)</textarea>", RegexOptions.Singleline).Groups[1].Value;
+            Assert.StartsWith("<div class=\"qbankmediawrapper\">", System.Web.HttpUtility.HtmlDecode(template));
         }
 
         [Fact]
