@@ -35,6 +35,9 @@ namespace Example
     {
         public void Initialize(InitializationEngine context)
         {
+            // The site's content is made once; a later start keeps it
+            if (ServiceLocator.Current.GetInstance<SiteDefinitionRepository>().List().Any())
+                return;
             var repository = ServiceLocator.Current.GetInstance<IContentRepository>();
             var root = repository.Save(new ContentFolder { Name = "Root", ParentLink = ContentReference.EmptyReference }, SaveAction.Publish);
             var globalAssets = repository.Save(new ContentFolder { Name = "globalassets", ParentLink = root }, SaveAction.Publish);
@@ -90,7 +93,7 @@ namespace Example
             var page = (StartPage)repository.Get<StartPage>(SiteDefinition.Current.StartPage).CreateWritableClone();
             typeof(StartPage).GetProperty(Request["property"]).SetValue(page, new ContentReference(Request["contentId"]));
             repository.Save(page, SaveAction.Publish);
-            Response.Write("Saved " + page.Name + "." + Request["property"] + " = " + Request["contentId"]);
+            Response.Write(HttpUtility.HtmlEncode("Saved " + page.Name + "." + Request["property"] + " = " + Request["contentId"]));
         }
     }
 }

@@ -95,7 +95,7 @@ namespace CymeVan.Core
             if (UISettings != null)
                 clone.UISettings = new UISettings { HideCropping = UISettings.HideCropping };
             if (MediaFilter != null)
-                clone.MediaFilter = new MediaFilter { RootFolderId = MediaFilter.RootFolderId, DeploymentSiteId = MediaFilter.DeploymentSiteId };
+                clone.MediaFilter = new MediaFilter { RootFolderId = MediaFilter.RootFolderId, DeploymentSiteId = MediaFilter.DeploymentSiteId, SearchText = MediaFilter.SearchText };
             return clone;
         }
 

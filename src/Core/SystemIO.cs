@@ -30,7 +30,12 @@ namespace CymeVan.Core
                 request.UserAgent = "Mozilla/4.0+(compatible;+MSIE+5.01;+Windows+NT+5.0";
                 var response = (HttpWebResponse)request.GetResponse();
 
-                return (maxLength < response.ContentLength) ? null : response.GetResponseStream();
+                if (maxLength < response.ContentLength)
+                {
+                    response.Close();
+                    return null;
+                }
+                return response.GetResponseStream();
             }
             catch (WebException)
             {
@@ -45,11 +50,13 @@ namespace CymeVan.Core
 
         public static string MimeType(string Filename)
         {
-            string mime = "application/octetstream";
+            string mime = "application/octet-stream";
             string ext = GetExtension(Filename).ToLower();
-            RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext);
-            if (rk != null && rk.GetValue("Content Type") != null)
-                mime = rk.GetValue("Content Type").ToString();
+            using (RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext))
+            {
+                if (rk != null && rk.GetValue("Content Type") != null)
+                    mime = rk.GetValue("Content Type").ToString();
+            }
             return mime;
         }
     }

@@ -114,7 +114,7 @@ namespace CymeVan.Core
 
                     if ((media.UpdateRetryLeft > 0) || mediaNotUpdated)
                     {
-                        _mediaUpdateQueue.Add(new MediaItem() { ContentId = media.ContentLink.ID, Created = media.Created });
+                        AddToQueue(media);
                     }
                     stackItem.CurrentMediaIndex = mediaIdx + 1;
 
@@ -161,7 +161,7 @@ namespace CymeVan.Core
                 var teltavioApi = new TeltaVioApi.Api(TeltaVioSettings.CurrentTeltaVioSettings.ServiceUsername, TeltaVioSettings.CurrentTeltaVioSettings.ServicePassword);
                 var token = teltavioApi.GetAccessToken();
 
-                for (var i = 0; (i < validMediaItemUpdateQueue.Count) && (callsLeft > 0); i++)
+                for (var i = 0; (i < validMediaItemUpdateQueue.Count) && (callsLeft > 0) && (DateTime.Now < maxTime); i++)
                 {
                     var mediaItem = validMediaItemUpdateQueue[i];
                     if (mediaItem != null && mediaItem.ContentId != 0)

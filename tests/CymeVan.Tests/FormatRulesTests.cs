@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using CymeVan.Core;
 using CymeVan.Core.Picker;
 using CymeVan.TeltaVioApi;
@@ -59,6 +61,18 @@ namespace CymeVan.Tests
             Assert.Equal(40f, information.Cropping.H);
             Assert.Equal("[crop:1.5,2,30,40]", information.CroppingAsTemplate());
             Assert.Equal(string.Empty, uncropped.CroppingAsTemplate());
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("sv-SE");
+            try
+            {
+                var commaCulture = new MediaInformation { Cropping = new CroppingSettings("@[crop:1.5,2,30,40]w100.jpg") };
+                Assert.Equal("[crop:1.5,2,30,40]", commaCulture.CroppingAsTemplate());
+                Assert.Contains("\"Crop\": { \"x\": 1.5, \"y\": 2,", commaCulture.ToJson());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

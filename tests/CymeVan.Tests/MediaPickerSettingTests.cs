@@ -1,7 +1,12 @@
+using System;
+using System.CodeDom.Compiler;
 using System.ComponentModel.DataAnnotations;
+using System.IO;
+using System.Reflection;
 using CymeVan.Core;
 using CymeVan.DataAnnotation;
 using EPiServer.Core;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace CymeVan.Tests
@@ -27,16 +32,30 @@ namespace CymeVan.Tests
             Util.UpdateMediaAttributeData();
         }
 
+        /// <summary>Loads an assembly with a type whose base class is in an assembly that can't be found.</summary>
+        private static void LoadAnAssemblyWithAMissingDependency()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "elsewhere"));
+            var compiler = new CSharpCodeProvider();
+            var missing = Path.Combine(folder, "elsewhere", "MissingBase.dll");
+            compiler.CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = missing }, "public class MissingBase { }");
+            var optional = compiler.CompileAssemblyFromSource(new CompilerParameters(new[] { missing }, Path.Combine(folder, "Optional.dll")), "public class Optional : MissingBase { }");
+            Assembly.LoadFrom(optional.PathToAssembly);
+        }
+
         [Fact]
         public void TheAttributeScanRegistersPickerPropertiesWithTheirSettings()
         {
+            LoadAnAssemblyWithAMissingDependency();
+            Util.UpdateMediaAttributeData();
             var formatted = MediaPickerSetting.Get("ScannedPage", "formattedMedia");
             var hinted = MediaPickerSetting.Get("ScannedPage", "HintedMedia");
 
             Assert.Equal(new[] { "Small", "Large" }, System.Array.ConvertAll(formatted.MediaFormat.MediaTemplates, t => t.DisplayName));
             Assert.True(formatted.UISettings.HideCropping);
             Assert.Empty(hinted.MediaFormat.MediaTemplates);
-            Assert.NotNull(hinted.MediaFilter);
+            Assert.Equal("cats", ((MediaPickerSetting)hinted.Clone()).MediaFilter.SearchText);
             Assert.Null(MediaPickerSetting.Get("ScannedPage", "OtherImage"));
             Assert.Contains(MediaPickerSetting.PropertySettingCollection, s => s.ContentTypeName == "ScannedPage" && s.PropertyName == "HintedMedia");
         }

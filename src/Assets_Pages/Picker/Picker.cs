@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using EPiServer.Core;
 
@@ -24,13 +25,13 @@ namespace CymeVan.Core.Picker
             {
                 var cropTemplateValues = cropTemplate.Split(']')[0].Split(new char[] { ',', ':' });
                 if (cropTemplateValues.Length > 1)
-                    float.TryParse(cropTemplateValues[1], out X);
+                    float.TryParse(cropTemplateValues[1], NumberStyles.Float, CultureInfo.InvariantCulture, out X);
                 if (cropTemplateValues.Length > 2)
-                    float.TryParse(cropTemplateValues[2], out Y);
+                    float.TryParse(cropTemplateValues[2], NumberStyles.Float, CultureInfo.InvariantCulture, out Y);
                 if (cropTemplateValues.Length > 3)
-                    float.TryParse(cropTemplateValues[3], out W);
+                    float.TryParse(cropTemplateValues[3], NumberStyles.Float, CultureInfo.InvariantCulture, out W);
                 if (cropTemplateValues.Length > 4)
-                    float.TryParse(cropTemplateValues[4], out H);
+                    float.TryParse(cropTemplateValues[4], NumberStyles.Float, CultureInfo.InvariantCulture, out H);
             }
 
         }
@@ -50,7 +51,7 @@ namespace CymeVan.Core.Picker
         {
             if (Cropping != null && (Cropping.H != 0 || Cropping.W != 0 || Cropping.X != 0 || Cropping.Y != 0))
             {
-                return string.Format("[crop:{0},{1},{2},{3}]", Cropping.X, Cropping.Y, Cropping.W, Cropping.H);
+                return string.Format(CultureInfo.InvariantCulture, "[crop:{0},{1},{2},{3}]", Cropping.X, Cropping.Y, Cropping.W, Cropping.H);
             }
             return string.Empty;
         }
@@ -71,7 +72,7 @@ namespace CymeVan.Core.Picker
             }
 
 
-            return string.Format("{{ \"ContentId\":{0},\"OriginalMedia\":{1},\"Crop\": {{ \"x\": {2}, \"y\": {3}, \"w\": {4}, \"h\": {5}  }}, \"OriginalImageWidth\": {6} }}",
+            return string.Format(CultureInfo.InvariantCulture, "{{ \"ContentId\":{0},\"OriginalMedia\":{1},\"Crop\": {{ \"x\": {2}, \"y\": {3}, \"w\": {4}, \"h\": {5}  }}, \"OriginalImageWidth\": {6} }}",
                 ContentId, OriginalMedia, x, y, w, h, OriginalMediaWidth);
 
         }

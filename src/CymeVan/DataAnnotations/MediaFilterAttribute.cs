@@ -11,7 +11,7 @@ namespace CymeVan.DataAnnotation
 
         public MediaFilterAttribute(string searchText)
         {
-            _mediaFilter = new MediaFilter();
+            _mediaFilter = new MediaFilter { SearchText = searchText };
         }
 
         public MediaFilter GetAsMediaFilter()

@@ -4,6 +4,7 @@ namespace CymeVan.Core.Picker
     {
         public int RootFolderId { get; set; }
         public int DeploymentSiteId { get; set; }
+        public string SearchText { get; set; }
     }
 
     public class MediaFormat

@@ -441,7 +441,7 @@ namespace CymeVan.Core
                 TeltaVioApi.Api api = new TeltaVioApi.Api(TeltaVioSettings.CurrentTeltaVioSettings.ServiceUsername, TeltaVioSettings.CurrentTeltaVioSettings.ServicePassword);
                 log.Info("Trying to fetch the Media from TeltaVio...");
                 Media mediaBase = api.GetMedia(mediaId);
-                int teltavioObjectId = mediaBase.ObjectId;
+                int teltavioObjectId = mediaBase != null ? mediaBase.ObjectId : 0;
                 if (mediaBase != null)
                     log.Info("The media is loaded.");
                 else
@@ -616,7 +616,7 @@ namespace CymeVan.Core
                     }
                     UpdateAlternatives(ref version, blobFactory, media, accessToken, DateTime.MaxValue, blobCache);
                     version.UpdateRetryLeft--;
-                    version.UpdateRetryTime = GetUpdateRetryTime(version.MediaType, version.UpdateRetryTime, version.UpdateRetryLeft);
+                    version.UpdateRetryTime = GetUpdateRetryTime(version.MediaType, DateTime.Now, version.UpdateRetryLeft);
                     version.MediaUpdateProblem = !version.IsAllMediaUpdated();
                     if (!version.MediaUpdateProblem)
                     {
@@ -1079,16 +1079,19 @@ namespace CymeVan.Core
             Blob blob = null;
             if (stream != null)
             {
-                blob = blobFactory.CreateBlob(teltavioMedia.BinaryDataContainer, extension);
-                //copy stream into blob
-                using (Stream blobStream = blob.OpenWrite())
+                using (stream)
                 {
-                    byte[] buffer = new byte[65536];
-                    int bytesRead;
-                    while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
-                        blobStream.Write(buffer, 0, bytesRead);
-                    stream.Flush();
-                    stream.Close();
+                    blob = blobFactory.CreateBlob(teltavioMedia.BinaryDataContainer, extension);
+                    //copy stream into blob
+                    using (Stream blobStream = blob.OpenWrite())
+                    {
+                        byte[] buffer = new byte[65536];
+                        int bytesRead;
+                        while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            blobStream.Write(buffer, 0, bytesRead);
+                        stream.Flush();
+                        stream.Close();
+                    }
                 }
             }
             return blob;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 using System.Web.Script.Serialization;
@@ -24,7 +25,16 @@ namespace CymeVan.Core
             Assembly[] assemblyList = AppDomain.CurrentDomain.GetAssemblies();
             foreach (Assembly assembly in assemblyList)
             {
-                Type[] types = assembly.GetTypes();
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    // Skip the types whose dependencies can't be loaded
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
                 foreach (Type type in types)
                 {
                     MemberInfo[] memberInfo = type.GetMembers();

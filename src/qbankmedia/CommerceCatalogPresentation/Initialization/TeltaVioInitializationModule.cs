@@ -16,7 +16,7 @@ namespace CymeVan.Initialization
     public class TeltaVioInitializationModule : IInitializableModule
     {
         private static ILog _log = LogManager.GetLogger(typeof(TeltaVioInitializationModule));
-        private IContentLoader contentLoader;
+        private IContentLoader contentLoader = DataFactory.Instance;
 
         #region IInitializableModule Members
 
@@ -54,8 +54,9 @@ namespace CymeVan.Initialization
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                _log.Error(string.Format("Media {0} could not be queued for update", e.ContentLink.ID), ex);
             }
         }
 

@@ -207,7 +207,7 @@ namespace CymeVan.Views
             if (propertySettings.ContentTypeName != currentContentTypeName)
             {
                 rightType += "  <tr class=\"separatorrow\">";
-                rightType += "    <td colsspan=\"3\"></td>";
+                rightType += "    <td colspan=\"3\"></td>";
                 rightType += "  </tr>";
                 currentContentTypeName = propertySettings.ContentTypeName;
             }
