@@ -32,7 +32,7 @@ namespace CymeVan.Tests
                     Copy(bin, Path.Combine(root, "bin"));
                     Copy(Path.Combine(repository, "src/lang"), Path.Combine(root, "lang"));
                     Directory.CreateDirectory(Path.Combine(root, "EPiServer/CymeVan"));
-                    File.Copy(Path.Combine(repository, "src/modules_src/CymeVan/CymeVan/Views/TeltaVioPlugIn.aspx"), Path.Combine(root, "EPiServer/CymeVan/TeltaVioPlugIn.aspx"));
+                    File.Copy(Path.Combine(repository, "src/Views/TeltaVioPlugIn.aspx"), Path.Combine(root, "EPiServer/CymeVan/TeltaVioPlugIn.aspx"));
                     File.Copy(Path.Combine(repository, "src/TeltaVioMenuItem.aspx"), Path.Combine(root, "EPiServer/CymeVan/TeltaVioMenuItem.aspx"));
                     _site = (HostedSite)ApplicationHost.CreateApplicationHost(typeof(HostedSite), "/", root);
                 }
