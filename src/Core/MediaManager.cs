@@ -563,7 +563,7 @@ namespace CymeVan.Core
         /// <param name="stillNeedUpdate">Out boolean if there is still more to update for the media.</param>
         /// <param name="callsLeft">Remaining API calls left.</param>
         /// <returns>True if all images and alternatives could be updated. False if it could not be fully updated.</returns>
-        public static bool UpdateMediaMedia(ContentReference mediaReference, TeltaVioApi.Api api, string accessToken, out bool stillNeedUpdate, ref int callsLeft)
+        public static bool UpdateMedia(ContentReference mediaReference, TeltaVioApi.Api api, string accessToken, out bool stillNeedUpdate, ref int callsLeft)
         {
             ILog log = LogManager.GetLogger(typeof(MediaManager));
             IContentRepository repository = ServiceLocator.Current.GetInstance<IContentRepository>();
@@ -668,11 +668,11 @@ namespace CymeVan.Core
                 string[] templates = formats.Split(new char[] { ',', ';' });
                 for (int i = 0; i < templates.Length; i++)
                 {
-                    string name = templates[i].Trim();
-                    string[] parts = name.Split(':');
+                    string template = templates[i].Trim();
+                    string[] parts = template.Split(':');
                     List<string> ids = new List<string>();
-                    string name1 = null;
-                    string name2 = null;
+                    string name = null;
+                    string displayName = null;
                     string searchTextInUI = null;
                     for (int j = 0; j < parts.Length; j++)
                     {
@@ -696,11 +696,11 @@ namespace CymeVan.Core
                         }
                         else if (part.StartsWith("!"))
                         {
-                            name2 = part.Substring(1);
+                            displayName = part.Substring(1);
                         }
                         else if (part.StartsWith("¤"))
                         {
-                            name1 = part.Substring(1);
+                            name = part.Substring(1);
                         }
                         else
                         {
@@ -721,12 +721,12 @@ namespace CymeVan.Core
                             }
                         }
                     }
-                    if (String.IsNullOrEmpty(name1))
-                        name1 = String.Format("Format{0}", i + 1);
-                    if (String.IsNullOrEmpty(name2))
-                        name2 = String.Format("Format {0}{1}",
+                    if (String.IsNullOrEmpty(name))
+                        name = String.Format("Format{0}", i + 1);
+                    if (String.IsNullOrEmpty(displayName))
+                        displayName = String.Format("Format {0}{1}",
                             i + 1, (searchTextInUI == null) ? "" : " (" + searchTextInUI + ")");
-                    mediaAlternativeFormats.Add(new MediaAlternativeFormat(name1, name2, ids.ToArray()));
+                    mediaAlternativeFormats.Add(new MediaAlternativeFormat(name, displayName, ids.ToArray()));
                 }
             }
             return new MediaFormat(mediaAlternativeFormats.ToArray());
@@ -839,8 +839,8 @@ namespace CymeVan.Core
                 string property3 = meta3 == null ? "" : meta3.Value;
                 string url = urlResolver.GetUrl(contentReference);
                 string queryString = teltavioMedia.SizeInfoExtension;
-                string url2 = url + queryString;//ContextMode activates some more features in the media, first cropping in editmodeview and playing in preview mode
-                string url3 = urlResolver.GetUrl(contentReference, null,new VirtualPathArguments() { ContextMode = EPiServer.Web.ContextMode.Edit });
+                string urlWithSizes = url + queryString;//ContextMode activates some more features in the media, first cropping in editmodeview and playing in preview mode
+                string editUrl = urlResolver.GetUrl(contentReference, null,new VirtualPathArguments() { ContextMode = EPiServer.Web.ContextMode.Edit });
                 string mediaName = teltavioMedia.Name;
                 string templateName = "";
                 string templateId = "";
@@ -852,8 +852,8 @@ namespace CymeVan.Core
                     new KeyValuePair<string,string>("qbankproperty1",property1), 
                     new KeyValuePair<string,string>("qbankproperty2",property2), 
                     new KeyValuePair<string,string>("qbankproperty3",property3), 
-                    new KeyValuePair<string,string>("url", url2),
-                    new KeyValuePair<string,string>("editurl", url3),
+                    new KeyValuePair<string,string>("url", urlWithSizes),
+                    new KeyValuePair<string,string>("editurl", editUrl),
                     new KeyValuePair<string,string>("medianame",mediaName),
                     new KeyValuePair<string,string>("alttext",mediaName),
                     new KeyValuePair<string,string>("templatename",templateName),

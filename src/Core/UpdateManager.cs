@@ -168,7 +168,7 @@ namespace CymeVan.Core
                     {
                         string accessToken = token.AccessToken;
                         bool errorHasOccured = false;
-                        var res = MediaManager.UpdateMediaMedia(new ContentReference(mediaItem.ContentId), teltavioApi, accessToken, out errorHasOccured, ref callsLeft);
+                        var res = MediaManager.UpdateMedia(new ContentReference(mediaItem.ContentId), teltavioApi, accessToken, out errorHasOccured, ref callsLeft);
 
                         if (!errorHasOccured)
                         {

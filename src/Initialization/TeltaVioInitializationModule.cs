@@ -27,11 +27,11 @@ namespace CymeVan.Initialization
             _log.Info("Registering the TeltaVioVPP");
             HostingEnvironment.RegisterVirtualPathProvider(new TeltaVioVPP());
             // When content is published, queue TeltaVio media that still has update retries left
-            DataFactory.Instance.PublishedContent += Instance_AdjustContent;
+            DataFactory.Instance.PublishedContent += Instance_PublishedContent;
             
         }
 
-        void Instance_AdjustContent(object sender, ContentEventArgs e)
+        void Instance_PublishedContent(object sender, ContentEventArgs e)
         {
             
             try
@@ -66,7 +66,7 @@ namespace CymeVan.Initialization
 
         public void Uninitialize(InitializationEngine context)
         {
-            DataFactory.Instance.PublishedContent -= Instance_AdjustContent;
+            DataFactory.Instance.PublishedContent -= Instance_PublishedContent;
             
         }
 

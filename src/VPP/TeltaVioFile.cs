@@ -20,13 +20,12 @@ namespace CymeVan.VPP
             Stream stream = new MemoryStream();
             if (_path.Equals("/Util/teltavio/js/TeltaVioResponsiveLightData.js", StringComparison.OrdinalIgnoreCase))
             {
-                UTF8Encoding uniEncoding = new UTF8Encoding();
-                UnicodeEncoding encoding = new UnicodeEncoding();
-                var data = uniEncoding.GetBytes("var teltavioSizeSettings = null;");
+                UTF8Encoding encoding = new UTF8Encoding();
+                var data = encoding.GetBytes("var teltavioSizeSettings = null;");
 
                 if (!TeltaVioSettings.CurrentTeltaVioSettings.BaseOnPropertySizes)
                 {
-                    data = uniEncoding.GetBytes(string.Format("var teltavioSizeSettings = '{0}';", TeltaVioSettings.CurrentTeltaVioSettings.GetSizeSettings()));
+                    data = encoding.GetBytes(string.Format("var teltavioSizeSettings = '{0}';", TeltaVioSettings.CurrentTeltaVioSettings.GetSizeSettings()));
                 }
                 stream.Write(data, 0, data.Length);
                 stream.Seek(0, SeekOrigin.Begin);

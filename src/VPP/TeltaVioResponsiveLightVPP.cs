@@ -34,10 +34,10 @@ namespace CymeVan.VPP
 
         public override System.Web.Hosting.VirtualFile GetFile(string virtualPath)
         {
-            var newVPP = GetVppFilePath(virtualPath);
-            if (newVPP != null)
+            var vppFilePath = GetVppFilePath(virtualPath);
+            if (vppFilePath != null)
             {
-                virtualPath = newVPP;
+                virtualPath = vppFilePath;
                 if (virtualPath.Equals(ResponsiveLightJsFileName, StringComparison.Ordinal))
                 {
                     return new TeltaVioFile(virtualPath, this);

@@ -159,10 +159,9 @@ namespace CymeVan.Views
 
                 var settings = CymeVan.Models.TeltaVioSettings.CurrentTeltaVioSettings.GetCustomSiteSettings();
 
-                foreach (var hm in settings)
+                foreach (var siteSetting in settings)
                 {
-                    CymeVan.Models.TeltaVioSettings.CustomSiteSetting item = hm;
-                    item.Active = false;
+                    siteSetting.Active = false;
                 }
 
                 var siteDefinitionRepository = ServiceLocator.Current.GetInstance<SiteDefinitionRepository>();
@@ -203,15 +202,15 @@ namespace CymeVan.Views
 
         protected string ShowSeparator(CymeVan.Models.TeltaVioSettings.CustomPropertySetting propertySettings)
         {
-            var rightType = "";
+            var separator = "";
             if (propertySettings.ContentTypeName != currentContentTypeName)
             {
-                rightType += "  <tr class=\"separatorrow\">";
-                rightType += "    <td colspan=\"3\"></td>";
-                rightType += "  </tr>";
+                separator += "  <tr class=\"separatorrow\">";
+                separator += "    <td colspan=\"3\"></td>";
+                separator += "  </tr>";
                 currentContentTypeName = propertySettings.ContentTypeName;
             }
-            return rightType;
+            return separator;
         }
 
         private List<CymeVan.Models.TeltaVioSettings.CustomPropertySetting> CustomPropertySettings
@@ -224,8 +223,8 @@ namespace CymeVan.Views
                 }
 
                 var settings = CymeVan.Models.TeltaVioSettings.CurrentTeltaVioSettings.GetCustomPropertySettings();
-                foreach (var hm in settings)
-                    hm.Active = false;
+                foreach (var propertySetting in settings)
+                    propertySetting.Active = false;
 
                 foreach (var propertySettings in CymeVan.Core.MediaPickerSetting.PropertySettingCollection)
                 {

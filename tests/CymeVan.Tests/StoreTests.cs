@@ -25,7 +25,7 @@ namespace CymeVan.Tests
 
         internal static RestResult Convert(int mediaId, params string[] templates)
         {
-            return new Filterdata().Get(TestSite.StartPage.ID.ToString(), "widget1", 0, mediaId, PickerTemplates(mediaId, templates), null, false);
+            return new ConverterStore().Get(TestSite.StartPage.ID.ToString(), "widget1", 0, mediaId, PickerTemplates(mediaId, templates), null, false);
         }
 
         internal static object Value(RestResult result, string name)
@@ -101,7 +101,7 @@ namespace CymeVan.Tests
         {
             TestSite.Configure(s => s.SetSiteSettings(new List<TeltaVioSettings.CustomSiteSetting>()));
 
-            var message = (string)new Filterdata().Get(TestSite.StartPage.ID.ToString(), "widget1", 0, 101, "[{\"BaseTemplate\":\"@w100.jpg\"}]", null, false).Data;
+            var message = (string)new ConverterStore().Get(TestSite.StartPage.ID.ToString(), "widget1", 0, 101, "[{\"BaseTemplate\":\"@w100.jpg\"}]", null, false).Data;
 
             Assert.StartsWith("Error for mediaId 101: EPiServer Content Id = 0. Templates: @w100.jpg", message);
             Assert.Contains("an Assets folder is choosen", message);
@@ -113,7 +113,7 @@ namespace CymeVan.Tests
             TestSite.Configure(s => { });
             var media = Pick(101, "@w100.jpg");
 
-            var result = new Filterdata().Get(TestSite.StartPage.ID.ToString(), "widget2", media.ContentLink.ID, 101, null, null, false);
+            var result = new ConverterStore().Get(TestSite.StartPage.ID.ToString(), "widget2", media.ContentLink.ID, 101, null, null, false);
 
             Assert.Equal(media.ContentLink.ID, Value(result, "Id"));
         }

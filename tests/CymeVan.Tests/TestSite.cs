@@ -66,7 +66,7 @@ namespace CymeVan.Tests
 
         public static void HookModule()
         {
-            var handler = typeof(TeltaVioInitializationModule).GetMethod("Instance_AdjustContent", BindingFlags.Instance | BindingFlags.NonPublic);
+            var handler = typeof(TeltaVioInitializationModule).GetMethod("Instance_PublishedContent", BindingFlags.Instance | BindingFlags.NonPublic);
             DataFactory.Instance.PublishedContent += (EventHandler<ContentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<ContentEventArgs>), Module, handler);
         }
 

@@ -10,7 +10,7 @@ using CymeVan.Core;
 namespace CymeVan.Stores
 {
     [RestStore("qbankconverter")]
-    public class Filterdata : RestControllerBase
+    public class ConverterStore : RestControllerBase
     {
         private class TemplateItem
         {
