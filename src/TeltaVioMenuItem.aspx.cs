@@ -39,8 +39,6 @@ namespace CymeVan
             UserInterfaceLanguage.Instance.SetCulture(lang);
                 
             // Set master page
-            var oc = Settings.Instance.UIUrl;
-            
             MasterPageFile = EPiServer.Shell.Paths.ToShellResource("Views/Shared/Site.master");
 
             base.OnPreInit(e);

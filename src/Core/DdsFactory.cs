@@ -18,7 +18,7 @@ namespace CymeVan.Core
         {
             _teltavioSettingDataStore.Refresh();
             var setting = _teltavioSettingDataStore.Items<TeltaVioSettings>();
-            return setting.Select(items => items).Count() > 0 ? setting.Select(items => items).ToList()[0] : new TeltaVioSettings();
+            return setting.Count() > 0 ? setting.ToList()[0] : new TeltaVioSettings();
         }
 
         public void SaveTeltaVioSetting(TeltaVioSettings teltavioSettings)

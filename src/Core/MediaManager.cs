@@ -20,7 +20,6 @@ using EPiServer.Framework.Blobs;
 using EPiServer.Framework.Localization;
 using log4net;
 using CymeVan.Models;
-using TeltaVioSettings = CymeVan.Models.TeltaVioSettings;
 using CymeVan.TeltaVioApi.Model;
 using CymeVan.Core.Picker;
 using System.Security.Principal;
@@ -1134,7 +1133,7 @@ namespace CymeVan.Core
                         try
                         {
                             descendantMedia = contentRepository.Get<IQBankMedia>(descendant);
-                            if (descendantMedia != null && descendantMedia is IQBankMedia)
+                            if (descendantMedia != null)
                             {
                                 if (doDelete)
                                 {

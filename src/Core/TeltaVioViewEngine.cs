@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Web.Mvc;
 using System.Linq;
 
@@ -9,7 +8,7 @@ namespace CymeVan.Core
     {
         public static void AddDisplayTemplateLocation()
         {
-            foreach (IViewEngine ie in ViewEngines.Engines as Collection<IViewEngine>)
+            foreach (IViewEngine ie in ViewEngines.Engines)
             {
                 var viewEngine = ie as BuildManagerViewEngine;
                 if (viewEngine != null)

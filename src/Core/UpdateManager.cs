@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using EPiServer.Core;
 using CymeVan.Models;
-using AssetsManager = CymeVan.Core.AssetsManager;
 
 namespace CymeVan.Core
 {

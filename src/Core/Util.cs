@@ -11,6 +11,7 @@ using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using CymeVan.DataAnnotation;
 using CymeVan.Models;
+using CymeVan.Web;
 
 namespace CymeVan.Core
 {
@@ -64,7 +65,7 @@ namespace CymeVan.Core
                             if (formatAttributes.Length < 1 && uiHintAttributes.Length > 0)
                             {
                                 var uiHint = (System.ComponentModel.DataAnnotations.UIHintAttribute)uiHintAttributes[0];
-                                if (uiHint.UIHint.Equals("qbankmedia", StringComparison.OrdinalIgnoreCase))
+                                if (uiHint.UIHint.Equals(UIHint.TeltaVioMedia, StringComparison.OrdinalIgnoreCase))
                                 {
                                     //Set default image if not uses MediaFormatAttribute
                                     Picker.MediaFormat mediaFormat = new Picker.MediaFormat(new Picker.MediaAlternativeFormat[0]);

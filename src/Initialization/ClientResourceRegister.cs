@@ -1,10 +1,10 @@
-using System.Collections.Generic;
 using System.Web;
 using EPiServer.Core;
 
 using EPiServer.Framework.Web.Resources;
 using EPiServer.Web;
 using CymeVan.Models;
+using CymeVan.VPP;
 
 namespace CymeVan.Initialization
 {
@@ -14,8 +14,8 @@ namespace CymeVan.Initialization
 		protected override void RegisterResources(IRequiredClientResourceList requiredResources, HttpContextBase context, PageData pageData)
 		{
 			if (TeltaVioSettings.CurrentTeltaVioSettings.ResponsiveLightActive) {
-				requiredResources.Require("/Util/teltavio/js/TeltaVioResponsiveLightData.js", (string)null, "TeltaVioResponsiveLightData", ClientResourceType.Script, (IEnumerable<string>)null, 0, false);
-				requiredResources.Require("/Util/teltavio/js/TeltaVioResponsiveLight-1.0.js", (string)null, "TeltaVioResponsiveLight", ClientResourceType.Script, (IEnumerable<string>)null, 0, false);
+				requiredResources.Require(TeltaVioVPP.ResponsiveLightJsFileName, null, "TeltaVioResponsiveLightData", ClientResourceType.Script, null, 0, false);
+				requiredResources.Require("/Util/teltavio/js/TeltaVioResponsiveLight-1.0.js", null, "TeltaVioResponsiveLight", ClientResourceType.Script, null, 0, false);
 			}
 		}
 	}

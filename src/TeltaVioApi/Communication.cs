@@ -21,8 +21,7 @@ namespace CymeVan.TeltaVioApi {
 		    IRestResponse<T> response = client.Execute<T>(request);
 		    if (response.ErrorException != null) {
 		        const string message = "Error retrieving response.  Check inner details for more info.";
-		        var exceptionToThrow = new ApplicationException(message, response.ErrorException);
-		        throw exceptionToThrow;
+		        throw new ApplicationException(message, response.ErrorException);
 		    }
 		    return response.Data;
 		}

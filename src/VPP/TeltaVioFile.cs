@@ -18,7 +18,7 @@ namespace CymeVan.VPP
         public override Stream Open()
         {
             Stream stream = new MemoryStream();
-            if (_path.Equals("/Util/teltavio/js/TeltaVioResponsiveLightData.js", StringComparison.OrdinalIgnoreCase))
+            if (_path.Equals(TeltaVioVPP.ResponsiveLightJsFileName, StringComparison.OrdinalIgnoreCase))
             {
                 UTF8Encoding encoding = new UTF8Encoding();
                 var data = encoding.GetBytes("var teltavioSizeSettings = null;");

@@ -773,18 +773,16 @@ namespace CymeVan.Views
 
                     assetsDropdown.Items.Add(new ListItem { Text = string.Format("=== {0} ({1}) ===", localizationService.GetString("/admin/teltavio/globalassets"), contentRootContentReference.ID), Value = "", Enabled = true });
                     var foundDefault = false;
-                    foreach (var c in contentLoader.GetChildren<ContentFolder>(contentRootContentReference))
+                    foreach (var folder in contentLoader.GetChildren<ContentFolder>(contentRootContentReference))
                     {
-                        ContentFolder folder = c as ContentFolder;
                         assetsDropdown.Items.Add(new ListItem { Text = string.Format(" {0}", folder.Name), Value = folder.ContentLink.ID.ToString(), Enabled = true, Selected = folder.ContentLink.ID == setting.AssetsFolderId });
                         if (folder.ContentLink.ID == setting.AssetsFolderId)
                             foundDefault = true;
                     }
                     assetsDropdown.Items.Add(new ListItem { Text="", Value="",Enabled=true});
                     assetsDropdown.Items.Add(new ListItem { Text = string.Format("=== {0} ({1}) ===", localizationService.GetString("/admin/teltavio/siteassets"), siteAssetsRootContentReference.ID), Value = "", Enabled=true});
-                    foreach(var c in contentLoader.GetChildren<ContentFolder>(siteAssetsRootContentReference))
+                    foreach(var folder in contentLoader.GetChildren<ContentFolder>(siteAssetsRootContentReference))
                     {
-                        ContentFolder folder = c as ContentFolder;
                         assetsDropdown.Items.Add(new ListItem { Text = string.Format(" {0}", folder.Name), Value = folder.ContentLink.ID.ToString(), Enabled = true, Selected = folder.ContentLink.ID == setting.AssetsFolderId && !foundDefault });
                         if (folder.ContentLink.ID == setting.AssetsFolderId)
                             foundDefault = true;
@@ -792,8 +790,8 @@ namespace CymeVan.Views
                     if (!foundDefault)
                     {
                         assetsDropdown.Items.Add(new ListItem { Text = "", Value = "", Enabled = true });
-                        assetsDropdown.Items.Add(new ListItem { Text = string.Format("[Add media folder to Global Assets]"), Value = string.Format("{0}{1}", AddToString, contentRootContentReference.ID), Enabled = true });
-                        assetsDropdown.Items.Add(new ListItem { Text = string.Format("[Add media folder to Site Assets]"), Value = string.Format("{0}{1}", AddToString, siteAssetsRootContentReference.ID), Enabled = true });
+                        assetsDropdown.Items.Add(new ListItem { Text = "[Add media folder to Global Assets]", Value = string.Format("{0}{1}", AddToString, contentRootContentReference.ID), Enabled = true });
+                        assetsDropdown.Items.Add(new ListItem { Text = "[Add media folder to Site Assets]", Value = string.Format("{0}{1}", AddToString, siteAssetsRootContentReference.ID), Enabled = true });
                     }
                 }
             }
@@ -813,8 +811,8 @@ namespace CymeVan.Views
             LocalizationService localizationService = ServiceLocator.Current.GetInstance<LocalizationService>();
             ddMediaSegment.Items.Clear();
             ddMediaSegment.Items.Add(new ListItem { Text = localizationService.GetString("/admin/teltavio/dontusesegments"), Value = "", Selected = string.IsNullOrEmpty(settings.SegmentFormat) });
-            ddMediaSegment.Items.Add(new ListItem { Text = string.Format(localizationService.GetString("/admin/teltavio/patternyearmonth"), segmentFormatDescription), Value = "YearMonth", Selected = "YearMonth".Equals(settings.SegmentFormat, StringComparison.OrdinalIgnoreCase) });
-            ddMediaSegment.Items.Add(new ListItem { Text = string.Format(localizationService.GetString("/admin/teltavio/patternyearmonhday"), segmentFormatDescription), Value = "YearMonthDay", Selected = "YearMonthDay".Equals(settings.SegmentFormat, StringComparison.OrdinalIgnoreCase) });
+            ddMediaSegment.Items.Add(new ListItem { Text = string.Format(localizationService.GetString("/admin/teltavio/patternyearmonth"), segmentFormatDescription), Value = AssetsManager.MediaFormatYearMonth, Selected = AssetsManager.MediaFormatYearMonth.Equals(settings.SegmentFormat, StringComparison.OrdinalIgnoreCase) });
+            ddMediaSegment.Items.Add(new ListItem { Text = string.Format(localizationService.GetString("/admin/teltavio/patternyearmonhday"), segmentFormatDescription), Value = AssetsManager.MediaFormatYearMonthDay, Selected = AssetsManager.MediaFormatYearMonthDay.Equals(settings.SegmentFormat, StringComparison.OrdinalIgnoreCase) });
 
             tbSiteWidth1.Text = settings.SiteSize1 == 0 ? "" : settings.SiteSize1.ToString();
             tbSiteWidth2.Text = settings.SiteSize2 == 0 ? "" : settings.SiteSize2.ToString();
